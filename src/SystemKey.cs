@@ -1,0 +1,39 @@
+using System.Security.Cryptography;
+using System;
+using System.Reflection;
+using System.IO;
+using System.Text;
+
+namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho
+{
+    /// <summary>
+    /// システムで使用する公開鍵を求める機能を提供
+    /// </summary>
+    internal static class SystemKey
+    {
+        #region publicメソッド
+
+        /// <summary>
+        /// システムで使用する公開鍵を取得
+        /// </summary>
+        /// <returns>RSAのCryptoServiceProvider</returns>
+        /// <remarks>
+        /// assembly公開鍵ファイルから公開鍵情報を取得して返す。
+        /// </remarks>
+        public static RSACryptoServiceProvider GetRSACryptoServiceProvider()
+        {
+            // assemblyの公開鍵ファイルを読み込む
+            Uri directoryInfo = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().EscapedCodeBase));
+            StreamReader sr = new StreamReader(directoryInfo.LocalPath + @"\" + Properties.Resources.publicKeyFile, Encoding.GetEncoding("utf-8"));
+            string publicKeyBase64 = sr.ReadToEnd();
+            sr.Close();
+
+            RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
+            rsaCryptoServiceProvider.FromXmlString(publicKeyBase64);
+
+            return rsaCryptoServiceProvider;
+        }
+
+        #endregion
+    }
+}
