@@ -23,8 +23,8 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho
         public static RSACryptoServiceProvider GetRSACryptoServiceProvider()
         {
             // assemblyの公開鍵ファイルを読み込む
-            Uri directoryInfo = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().EscapedCodeBase));
-            StreamReader sr = new StreamReader(directoryInfo.LocalPath + @"\" + Properties.Resources.publicKeyFile, Encoding.GetEncoding("utf-8"));
+            string directoryInfo = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().EscapedCodeBase).LocalPath);
+            StreamReader sr = new StreamReader(Path.Combine(directoryInfo, Properties.Resources.publicKeyFile), Encoding.GetEncoding("utf-8"));
             string publicKeyBase64 = sr.ReadToEnd();
             sr.Close();
 

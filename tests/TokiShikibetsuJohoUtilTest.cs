@@ -51,6 +51,17 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho.Tests
         }
 
         /// <summary>
+        /// システム公開鍵で暗号化した登記識別情報を対になる秘密鍵で復号できる
+        /// </summary>
+        [Fact]
+        public void EncryptUsesSystemPublicKey()
+        {
+            string crypted = TokiShikibetsuJohoUtil.Encrypt("XYZ789-登記識別情報");
+
+            Assert.Equal("XYZ789-登記識別情報", TokiShikibetsuJohoUtil.Decrypt(STAND_IN_PRIVATE_KEY, STAND_IN_PASS_PHRASE, crypted));
+        }
+
+        /// <summary>
         /// 秘密鍵が短い、パスフレーズが違う、復号できないデータの各場合に決められた例外を投げる
         /// </summary>
         [Fact]
