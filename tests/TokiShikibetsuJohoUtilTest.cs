@@ -72,10 +72,9 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho.Tests
                 TokiShikibetsuJohoUtil.Decrypt,
                 TokiShikibetsuJohoUtil.DecryptBarcodeJoho,
             };
+            string undecryptable = Convert.ToBase64String(new byte[256]);
             foreach (Func<string, string, string, object> decrypt in decrypts)
             {
-                string undecryptable = Convert.ToBase64String(new byte[256]);
-
                 Assert.Throws<DecryptedPrivateKeyException>(() => decrypt(Convert.ToBase64String(new byte[23]), STAND_IN_PASS_PHRASE, undecryptable));
                 Assert.Throws<DecryptedPrivateKeyException>(() => decrypt(STAND_IN_PRIVATE_KEY, "wrong-passphrase", undecryptable));
                 Assert.Throws<DecryptedTokiShikibetsuJohoException>(() => decrypt(STAND_IN_PRIVATE_KEY, STAND_IN_PASS_PHRASE, undecryptable));
