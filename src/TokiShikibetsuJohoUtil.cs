@@ -117,7 +117,15 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho
 
 
             RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
-            rsaCryptoServiceProvider.FromXmlString(decryptedPrivateKeyXmlFormat);
+            try
+            {
+                rsaCryptoServiceProvider.FromXmlString(decryptedPrivateKeyXmlFormat);
+            }
+            catch (CryptographicException)
+            {
+                // パスワードが違っても稀にパディングが合って復号できてしまうので、ここも想定内と扱う
+                throw new DecryptedPrivateKeyException();
+            }
 
             // 登記識別情報をデコード
             byte[] decryptedTokiShikibetsuJohoBytes;
@@ -194,7 +202,15 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho
 
 
             RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
-            rsaCryptoServiceProvider.FromXmlString(decryptedPrivateKeyXmlFormat);
+            try
+            {
+                rsaCryptoServiceProvider.FromXmlString(decryptedPrivateKeyXmlFormat);
+            }
+            catch (CryptographicException)
+            {
+                // パスワードが違っても稀にパディングが合って復号できてしまうので、ここも想定内と扱う
+                throw new DecryptedPrivateKeyException();
+            }
 
             // バーコード情報をデコード
             byte[] decryptedBarcodeJohoBytes;

@@ -62,7 +62,7 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho.Tests
         }
 
         /// <summary>
-        /// 秘密鍵が短い、パスフレーズが違う、復号できないデータの各場合に決められた例外を投げる
+        /// 秘密鍵が短い、パスフレーズが違う（パディングが合う場合も）、復号できないデータの各場合に決められた例外を投げる
         /// </summary>
         [Fact]
         public void DecryptThrowsOnBadPrivateKeyPassPhraseOrData()
@@ -77,6 +77,8 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho.Tests
             {
                 Assert.Throws<DecryptedPrivateKeyException>(() => decrypt(Convert.ToBase64String(new byte[23]), STAND_IN_PASS_PHRASE, undecryptable));
                 Assert.Throws<DecryptedPrivateKeyException>(() => decrypt(STAND_IN_PRIVATE_KEY, "wrong-passphrase", undecryptable));
+                // 違うパスフレーズでも秘密鍵のパディングがたまたま合う場合
+                Assert.Throws<DecryptedPrivateKeyException>(() => decrypt(STAND_IN_PRIVATE_KEY, "wrong516", undecryptable));
                 Assert.Throws<DecryptedTokiShikibetsuJohoException>(() => decrypt(STAND_IN_PRIVATE_KEY, STAND_IN_PASS_PHRASE, undecryptable));
             }
         }
