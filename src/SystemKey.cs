@@ -25,11 +25,11 @@ namespace Fenrobex.Tokinet.Common.TokiShikibetsuJoho
             // assemblyの公開鍵ファイルを読み込む
             string directoryInfo = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().EscapedCodeBase).LocalPath);
             StreamReader sr = new StreamReader(Path.Combine(directoryInfo, Properties.Resources.publicKeyFile), Encoding.GetEncoding("utf-8"));
-            string publicKeyBase64 = sr.ReadToEnd();
+            string publicKeyXml = sr.ReadToEnd();
             sr.Close();
 
             RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
-            rsaCryptoServiceProvider.FromXmlString(publicKeyBase64);
+            rsaCryptoServiceProvider.FromXmlString(publicKeyXml);
 
             return rsaCryptoServiceProvider;
         }
